@@ -331,6 +331,13 @@ public sealed record InboxClientOptions
 /// </summary>
 public sealed class InboxRejectedException : Exception
 {
+    public InboxRejectedException(HttpStatusCode statusCode, string body)
+        : base($"The inbox refused the request: HTTP {(int)statusCode} {Truncate(body)}")
+    {
+        StatusCode = statusCode;
+        ResponseBody = Truncate(body);
+    }
+
     public HttpStatusCode StatusCode { get; }
 
     public string ResponseBody { get; }
@@ -347,3 +354,9 @@ public sealed class InboxRejectedException : Exception
 /// </summary>
 public sealed class InboxUnavailableException(string message, Exception? innerException = null)
     : Exception(message, innerException);
+
+/// <summary>
+/// The spooled payload of an item is gone, so no retry can upload it; the item belongs in <c>failed/</c>.
+/// </summary>
+public sealed class InboxPayloadMissingException(string relativePath, string payloadPath, Exception innerException)
+    : Exception($"The spooled payload of {relativePath} is missing ({payloadPath}).", innerException);

@@ -152,16 +152,16 @@ public sealed class FileAgentRuntime : IAsyncDisposable
             List<FileAgentStatus> statuses = [];
             statuses.AddRange(_agents.Values.Select(a =>
             {
-                // Before Start, a folder that exists reports as Active without a running watcher.
+                // Before Start, a folder that exists reports as Watching without a running watcher.
                 // After Start, the watcher must be running too. An unhealthy spool marks every
-                // agent unavailable. Any failed item for the agent turns an otherwise available
-                // agent into Error.
+                // agent Blocked. Any failed item for the agent turns an otherwise available
+                // agent into Degraded.
                 FileAgentState state = Directory.Exists(a.Seed.FolderPath)
                                        && (_stopping is null || a.WatcherRunning)
-                                       && _spool.Health == SpoolHealth.Healthy
-                    ? (failed.Any(f => f.Item.FileAgentId == a.Seed.DeviceId) ? FileAgentState.Error
-                        : FileAgentState.Active)
-                    : FileAgentState.WatchFolderUnavailable;
+                                       && _spool.Health == SpoolHealth.Ok
+                    ? (failed.Any(f => f.Item.FileAgentId == a.Seed.DeviceId) ? FileAgentState.Degraded
+                        : FileAgentState.Watching)
+                    : FileAgentState.Blocked;
                 FileAgentStatus status = new()
                 {
                     DeviceId = a.Seed.DeviceId,
