@@ -25,13 +25,19 @@ public static class EnvironmentRegistration
         // Uniqueness is by slug, case-insensitively, so "Lab A" and "lab-a" collide.
         if (state.Environments.Any(e => string.Equals(e.Slug, slug, StringComparison.OrdinalIgnoreCase)))
             throw new HubValidationException($"An environment named '{name}' already exists.");
-        // Only absolute http and https URLs pass; the stored URL is the parsed, normalised form.
+        string normalizedUrl = ValidateUrl(url);
+        ValidateApiKey(apiKey);
+
+        return new EnvironmentRecord { Name = name, Slug = slug, Url = normalizedUrl, KeySetUtc = now };
+    }
+
+    /// <summary>Only absolute http and https URLs pass; the stored URL is the parsed, normalised form.</summary>
+    public static string ValidateUrl(string url)
+    {
         if (!Uri.TryCreate(url.Trim(), UriKind.Absolute, out var uri) ||
             uri.Scheme is not ("http" or "https"))
             throw new HubValidationException("Enter an absolute http(s) URL.");
-        ValidateApiKey(apiKey);
-
-        return new EnvironmentRecord { Name = name, Slug = slug, Url = uri.ToString(), KeySetUtc = now };
+        return uri.ToString();
     }
 
     /// <summary>Lowercase alphanumerics, with each run of other characters collapsed to a single hyphen.</summary>
