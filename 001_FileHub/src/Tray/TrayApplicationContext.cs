@@ -83,8 +83,8 @@ public sealed class TrayApplicationContext : ApplicationContext
             TrayHealth.Attention => _attentionIcon,
             _ => _unreachableIcon,
         };
-        // NotifyIcon.Text is limited to 127 characters.
-        _notifyIcon.Text = text.Length <= 127 ? text : text[..127];
+        // NotifyIcon.Text is limited to 63 characters on .NET Framework, which throws beyond that.
+        _notifyIcon.Text = text.Length <= 63 ? text : text[..63];
     }
 
     private void OpenConfiguration()

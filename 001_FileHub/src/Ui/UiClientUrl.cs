@@ -15,7 +15,7 @@ public static class UiClientUrl
     /// The hostnames a listener typically binds that mean "every interface" rather than a
     /// host anyone connects to. A bind to one of these is browsed and probed over loopback.
     /// </summary>
-    public static readonly IReadOnlySet<string> WildcardHosts = new HashSet<string>(["*", "+", "0.0.0.0", "[::]"], System.StringComparer.Ordinal);
+    public static readonly ISet<string> WildcardHosts = new HashSet<string>(["*", "+", "0.0.0.0", "[::]"], System.StringComparer.Ordinal);
 
     /// <summary>
     /// Converts a listener bind URL into a URL clients can actually use.
@@ -25,7 +25,7 @@ public static class UiClientUrl
     /// </summary>
     public static System.Uri FromBindUrls(string uiUrls)
     {
-        var bind = uiUrls.Split(';', System.StringSplitOptions.RemoveEmptyEntries | System.StringSplitOptions.TrimEntries).FirstOrDefault()
+        var bind = uiUrls.Split(';').Select(entry => entry.Trim()).FirstOrDefault(entry => entry.Length > 0)
             ?? throw new System.FormatException("FileHub:UiUrl is empty.");
 
         var schemeEnd = bind.IndexOf("://", System.StringComparison.Ordinal);
