@@ -53,7 +53,9 @@ public sealed class ServiceTests(HubFixture hub) : IClassFixture<HubFixture>
         Assert.Contains("already exists", await ErrorOf(await hub.SendAsync(HttpMethod.Post, "/api/file-agents", new { environmentSlug = "env-two", name = " two  a ", folder = "/two" })));
         Assert.Contains("Unknown environment", await ErrorOf(await hub.SendAsync(HttpMethod.Post, "/api/file-agents", new { environmentSlug = "nope", name = "X", folder = "/" })));
 
+        // A new subfolder from the picker comes into being with the agent.
         Assert.Equal(HttpStatusCode.OK, (await hub.SendAsync(HttpMethod.Put, "/api/agents/env-two/Two%20A", new { folder = "two/b" })).StatusCode);
+        Assert.True(Directory.Exists(Path.Combine(hub.DropRoot, "two", "b")));
         JsonElement env = (await hub.GetJsonAsync("/api/environments")).EnumerateArray().Single(e => e.GetProperty("slug").GetString() == "env-two");
         Assert.Equal("/two/b", env.GetProperty("fileAgents")[0].GetProperty("folder").GetString());
 

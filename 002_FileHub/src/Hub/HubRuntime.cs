@@ -332,6 +332,15 @@ public sealed class HubRuntime : IHostedService
     {
         string absolute = Paths.ToAbsolute(folder);
         if (absolute.Length == 0) throw new HubValidationException("Choose a folder.");
+        try
+        {
+            // A new subfolder chosen in the picker is only a path until the agent is saved with it.
+            Directory.CreateDirectory(absolute);
+        }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+        {
+            throw new HubValidationException($"Cannot create the folder: {ex.Message}");
+        }
         return absolute;
     }
 
