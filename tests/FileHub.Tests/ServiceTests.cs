@@ -35,6 +35,11 @@ public sealed class ServiceTests(HubFixture hub) : IClassFixture<HubFixture>
         Assert.Equal("replaced-key-42", File.ReadAllText(KeyFile("env-one")));
         JsonElement listed = (await hub.GetJsonAsync("/api/environments")).EnumerateArray().Single(e => e.GetProperty("slug").GetString() == "env-one");
         Assert.Equal("http://127.0.0.1:1/inbox", listed.GetProperty("url").GetString());
+        // Nothing answers at the new URL, so its agents report NotConnected.
+        Assert.Equal(HttpStatusCode.OK, (await hub.SendAsync(HttpMethod.Post, "/api/file-agents", new { environmentSlug = "env-one", name = "One A", folder = "/one" })).StatusCode);
+        JsonElement environment = HubFixture.Environment(await hub.GetJsonAsync("/api/status"), "env-one")!.Value;
+        Assert.False(environment.GetProperty("connected").GetBoolean());
+        Assert.Equal("NotConnected", environment.GetProperty("agents")[0].GetProperty("state").GetString());
 
         Assert.Equal(HttpStatusCode.OK, (await hub.SendAsync(HttpMethod.Delete, "/api/environments/env-one")).StatusCode);
         Assert.DoesNotContain("env-one", File.ReadAllText(Path.Combine(hub.DataDir, "hub.json")));
