@@ -209,7 +209,7 @@ public sealed class HubRuntime : IHostedService
     /// <summary>The agent's queue, failures and upload log; null when the environment or the agent is unknown.</summary>
     public async Task<AgentDetail?> GetAgentDetailAsync(string slug, string name, CancellationToken cancellationToken)
     {
-        EnvironmentHost? host = GetEnvironments().FirstOrDefault(h => SlugMatches(h.Record, slug));
+        EnvironmentHost? host = HostFor(slug);
         FileAgentRecord? agent = host?.Record.FileAgents.FirstOrDefault(a => NameMatches(a, name));
         if (host is null || agent is null) return null;
 
@@ -239,7 +239,7 @@ public sealed class HubRuntime : IHostedService
 
     private async Task RetryAsync(string slug, Func<Spool, Task> retry)
     {
-        EnvironmentHost host = GetEnvironments().FirstOrDefault(h => SlugMatches(h.Record, slug))
+        EnvironmentHost host = HostFor(slug)
             ?? throw new HubValidationException($"Unknown environment '{slug}'.");
         try
         {
@@ -283,6 +283,12 @@ public sealed class HubRuntime : IHostedService
         EnvironmentHost host = await EnvironmentHost.CreateAsync(record, _options.DataDir, _clock, _loggerFactory, cancellationToken);
         SwapHost(record.Slug, host);
         _ = Task.Run(() => ConnectAsync(host, _stopping.Token), CancellationToken.None);
+    }
+
+    /// <summary>The slug's host, by the same case-insensitive key the hosts are held under.</summary>
+    private EnvironmentHost? HostFor(string slug)
+    {
+        lock (_hosts) return _hosts.GetValueOrDefault(slug);
     }
 
     private EnvironmentHost? SwapHost(string slug, EnvironmentHost? host)
