@@ -2,6 +2,7 @@ using System.Net;
 using FileHub.Oblatec;
 using FileHub.Orchestration;
 using FileHub.Spooling;
+using FileHub.Watching;
 using Microsoft.Extensions.Logging.Abstractions;
 using Xunit;
 
@@ -186,6 +187,27 @@ public sealed class FileAgentRuntimeTests : IAsyncLifetime
         _clock.Advance(TimeSpan.FromDays(3));
         await _runtime.SweepRetentionOnceAsync(default);
         Assert.False(File.Exists(archived));
+    }
+
+    [Fact]
+    public async Task Watcher_HandsOnTheRestOfABatch_WhenAHandoffIsCancelledWithoutShutdown()
+    {
+        Drop("a.csv");
+        Drop("b.csv");
+        List<string> handed = [];
+        // A handoff that gives up on its own (a timeout, say) is not a shutdown.
+        using FolderWatcher watcher = new(new FileAgentWatchOptions { Folder = Folder, Settle = TimeSpan.Zero, EnableEvents = false },
+            (file, _) =>
+            {
+                handed.Add(file.RelativePath);
+                return handed.Count == 1 ? Task.FromException(new TaskCanceledException("timed out")) : Task.CompletedTask;
+            }, _clock, NullLogger<FolderWatcher>.Instance);
+
+        await watcher.ScanOnceAsync(default);
+        await watcher.ScanOnceAsync(default);
+
+        Assert.Equal(3, handed.Count);
+        Assert.Equal(["a.csv", "b.csv"], handed.Distinct().Order());
     }
 
     public async Task DisposeAsync()

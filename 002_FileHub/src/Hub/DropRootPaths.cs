@@ -37,9 +37,9 @@ public sealed class DropRootPaths
             throw new HubValidationException("Folder paths cannot contain '.' or '..' segments.");
         // Empty input (or just "/") resolves to the share root itself.
         string full = relative.Length == 0 ? Root : Path.GetFullPath(Path.Combine(Root, relative));
-        // Ordinal prefix check after GetFullPath; a sibling such as "<root>x" also passes this
-        // prefix test.
-        if (!full.StartsWith(Root, StringComparison.Ordinal))
+        // Ordinal check after GetFullPath; a drive-rooted input is returned by Combine as is, so a
+        // sibling such as "<root>x" is refused here.
+        if (!IsUnderRoot(full))
             throw new HubValidationException("Folders must live under the drop share.");
         return full;
     }
@@ -48,9 +48,17 @@ public sealed class DropRootPaths
     public string ToDisplay(string absolute)
     {
         // Paths outside the share, or any path when unclamped, are returned unchanged.
-        if (Root is null || !absolute.StartsWith(Root, StringComparison.Ordinal)) return absolute;
+        if (Root is null || !IsUnderRoot(absolute)) return absolute;
         string relative = absolute[Root.Length..].TrimStart(Path.DirectorySeparatorChar, '/');
         // Example: root C:\drop and C:\drop\a\b display as /a/b; the root itself displays as /.
         return "/" + relative.Replace(Path.DirectorySeparatorChar, '/');
     }
+
+    /// <summary>
+    /// Whether <paramref name="path"/> is the drop share or lies below it: the root must be followed by a separator
+    /// (or end in one, as a drive root does), so a sibling whose name merely begins with the share's is not.
+    /// </summary>
+    private bool IsUnderRoot(string path) =>
+        path.StartsWith(Root!, StringComparison.Ordinal)
+        && (path.Length == Root!.Length || Path.EndsInDirectorySeparator(Root) || Path.EndsInDirectorySeparator(path[..(Root.Length + 1)]));
 }

@@ -38,7 +38,7 @@ public static class HubIdentity
         }
         // An unreadable recorded hostname must not stop the hub resolving a name at all — the machine's own name is
         // still a valid identity.
-        catch (IOException) { }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { }
 
         // Reached when the override is unset, the file is absent, empty or unreadable.
         return Environment.MachineName;

@@ -520,10 +520,15 @@ public sealed class FileAgentRuntime : IAsyncDisposable
                             || await _retention.IsUploadedVersionInPlaceAsync(folder, item, cancellationToken)
                                 .ConfigureAwait(false));
         // The uploader callback and the retention sweep can both reach this point for the same
-        // item. The mutex runs one retention action and its spool completion at a time.
+        // item. The mutex runs one retention action and its spool completion at a time, and the
+        // later caller finds the item completed, so it never acts on its stale verification.
         await _retentionMutex.WaitAsync(cancellationToken).ConfigureAwait(false);
         try
         {
+            if (_spool.GetRetentionPending().All(pending => pending.Id != item.Id))
+            {
+                return;
+            }
             if (folder is not null)
             {
                 _retention.ApplyAfterUpload(folder, config, item, verified);

@@ -435,6 +435,8 @@ public sealed class Spool
                 AfterDurableStep?.Invoke();
             }
 
+            // An item that reaches failed/ without a payload no longer holds spool space.
+            if (failedPayloadPath is null) _payloadBytes -= item.SizeBytes;
             lock (_entries) _entries[id] = new SpoolEntry { Id = id, State = SpoolState.Failed, Item = item, PayloadPath = failedPayloadPath };
         }
         finally

@@ -26,7 +26,10 @@ public sealed class FolderWatcher : IDisposable
                onFileReady,
                clock,
                logger,
-               folder => Directory.EnumerateFiles(folder, "*", SearchOption.AllDirectories))
+               // Unreadable subfolders are skipped rather than ending the walk, so one of them
+               // cannot stop every scan from pruning and emitting.
+               folder => Directory.EnumerateFiles(folder, "*",
+                   new EnumerationOptions { RecurseSubdirectories = true, IgnoreInaccessible = true, AttributesToSkip = 0 }))
     {
     }
 
@@ -356,7 +359,7 @@ public sealed class FolderWatcher : IDisposable
             {
                 await _onFileReady(file, cancellationToken);
             }
-            catch (OperationCanceledException)
+            catch (OperationCanceledException) when (cancellationToken.IsCancellationRequested)
             {
                 // The handoff was cut short by shutdown. Reset the claim so the file is
                 // re-offered.
