@@ -91,13 +91,14 @@ app.MapPost("/api/instrument/inbox", async (HttpRequest request) =>
 
     using MemoryStream bytes = new();
     await file.CopyToAsync(bytes);
-    string hash = Convert.ToHexStringLower(SHA256.HashData(bytes.ToArray()));
+    byte[] payload = bytes.ToArray();
+    string hash = Convert.ToHexStringLower(SHA256.HashData(payload));
     if (!string.Equals(hash, (string?)metadata["headerHash"], StringComparison.OrdinalIgnoreCase))
         return Results.BadRequest(new { error = $"headerHash does not match the received bytes ({hash})" });
 
     string target = Path.Combine(dataDir, "files", device, fileName);
     Directory.CreateDirectory(Path.GetDirectoryName(target)!);
-    await File.WriteAllBytesAsync(target, bytes.ToArray());
+    await File.WriteAllBytesAsync(target, payload);
 
     string? hub = (string?)record["hub"];
     int configVersion = devices.Select(d => d.Value).OfType<JsonObject>()
