@@ -30,7 +30,7 @@ public sealed class ServiceProcess : IDisposable
 
     private static string Configuration => new DirectoryInfo(AppContext.BaseDirectory).Parent!.Name;
 
-    public static string ServiceProject => Path.Combine(RepositoryRoot, "002_FileHub");
+    public static string ServiceProject => Path.Combine(RepositoryRoot, "FileHub");
 
     public static string Dll(string project, string assembly) =>
         Path.Combine(project, "bin", Configuration, "net10.0", assembly + ".dll");
