@@ -6,10 +6,10 @@ using Microsoft.Extensions.Hosting.WindowsServices;
 
 var cliCommands = new[] { "status", "file-agents", "enroll", "secure-data-folder" };
 // Only a first argument naming a CLI command runs a one-shot command; any other argument list
-// starts the web host, so the name serviceMode means command mode here.
-var serviceMode = args.Length > 0 && cliCommands.Contains(args[0]);
+// starts the web host.
+var commandMode = args.Length > 0 && cliCommands.Contains(args[0]);
 
-if (serviceMode)
+if (commandMode)
 {
     // Commands read only environment variables, so FileHub__DataDir and similar must be set to
     // match the service's configuration.
@@ -38,7 +38,7 @@ var redactor = new SecretRedactor();
 builder.Logging.ClearProviders();
 // The console formatter is chosen by name, so this must match the name RedactingConsoleFormatter
 // registers.
-builder.Logging.AddConsole(console => console.FormatterName = "redacting");
+builder.Logging.AddConsole(console => console.FormatterName = RedactingConsoleFormatter.FormatterName);
 builder.Logging.AddConsoleFormatter<RedactingConsoleFormatter,
     Microsoft.Extensions.Logging.Console.ConsoleFormatterOptions>();
 
