@@ -101,7 +101,7 @@ public sealed class FolderWatcher : IDisposable
 
         if (_options.EnableEvents)
         {
-            _watcher = new FileSystemWatcher(_options.Folder!)
+            _watcher = new FileSystemWatcher(_options.Folder)
             {
                 IncludeSubdirectories = true,
                 NotifyFilter = NotifyFilters.FileName | NotifyFilters.Size | NotifyFilters.LastWrite
@@ -110,7 +110,7 @@ public sealed class FolderWatcher : IDisposable
             _watcher.Changed += (_, e) => OnFileEvent(e.FullPath);
             _watcher.Renamed += (_, e) => OnFileEvent(e.FullPath);
             _watcher.Error += (_, e) =>
-                LoggerExtensions.LogWarning(_logger, e.GetException(),
+                _logger.LogWarning(e.GetException(),
                     "FileSystemWatcher error on {Folder}; the rescan loop reconciles",
                     _options.Folder);
             _watcher.EnableRaisingEvents = true;
@@ -210,7 +210,7 @@ public sealed class FolderWatcher : IDisposable
         }
         catch (Exception caught) when (caught is IOException or UnauthorizedAccessException)
         {
-            LoggerExtensions.LogWarning(_logger, caught,
+            _logger.LogWarning(caught,
                 "Rescan of {Folder} failed; retrying on next interval", _options.Folder);
         }
     }
@@ -291,7 +291,7 @@ public sealed class FolderWatcher : IDisposable
         }
         catch (Exception caught)
         {
-            LoggerExtensions.LogWarning(_logger, caught,
+            _logger.LogWarning(caught,
                 "Deferred evaluation of {Folder} failed", _options.Folder);
             return;
         }
@@ -344,12 +344,12 @@ public sealed class FolderWatcher : IDisposable
     {
         var now = _clock.GetUtcNow();
         var ready = _tracker.TakeReady(now, _options.Settle,
-            relativePath => CanOpenExclusively(Path.Combine(_options.Folder!, relativePath)));
+            relativePath => CanOpenExclusively(Path.Combine(_options.Folder, relativePath)));
         foreach (var (relativePath, sizeBytes, createdUtc, modifiedUtc) in ready)
         {
             var file = new ReadyFile
             {
-                AbsolutePath = Path.Combine(_options.Folder!, relativePath),
+                AbsolutePath = Path.Combine(_options.Folder, relativePath),
                 RelativePath = relativePath,
                 SizeBytes = sizeBytes,
                 CreatedUtc = createdUtc,
@@ -371,7 +371,7 @@ public sealed class FolderWatcher : IDisposable
             {
                 // Reset the claim; the next scan re-offers the file.
                 _tracker.ResetEmitted(relativePath, sizeBytes, modifiedUtc);
-                LoggerExtensions.LogWarning(_logger, caught,
+                _logger.LogWarning(caught,
                     "Handing {Path} downstream failed; will re-offer", relativePath);
             }
         }
@@ -384,7 +384,7 @@ public sealed class FolderWatcher : IDisposable
     private string? ToRelativePath(string fullPath)
     {
         // Forward slashes make the path match the glob patterns on any platform.
-        var relativePath = Path.GetRelativePath(_options.Folder!, fullPath).Replace('\\', '/');
+        var relativePath = Path.GetRelativePath(_options.Folder, fullPath).Replace('\\', '/');
         // A path that climbs out of the watched folder belongs to another tree.
         if (relativePath is ".." || relativePath.StartsWith("../", StringComparison.Ordinal))
         {
