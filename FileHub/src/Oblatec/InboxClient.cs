@@ -59,7 +59,7 @@ public sealed class InboxClient : IInboxClient
                 Content = JsonContent.Create(new { name = _options.HubName, status = "Active" }, options: s_json),
             },
             DrainAsync,
-            $"register hub",
+            "register hub",
             cancellationToken);
 
     /// <remarks>

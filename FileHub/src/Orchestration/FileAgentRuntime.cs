@@ -149,8 +149,7 @@ public sealed class FileAgentRuntime : IAsyncDisposable
         IReadOnlyList<SpoolEntry> failed = _spool.GetFailed();
         lock (_agents)
         {
-            List<FileAgentStatus> statuses = [];
-            statuses.AddRange(_agents.Values.Select(a =>
+            return _agents.Values.Select(a =>
             {
                 // Before Start, a folder that exists reports as Watching without a running watcher.
                 // After Start, the watcher must be running too. An unhealthy spool marks every
@@ -162,7 +161,7 @@ public sealed class FileAgentRuntime : IAsyncDisposable
                     ? (failed.Any(f => f.Item.FileAgentId == a.Seed.DeviceId) ? FileAgentState.Degraded
                         : FileAgentState.Watching)
                     : FileAgentState.Blocked;
-                FileAgentStatus status = new()
+                return new FileAgentStatus
                 {
                     DeviceId = a.Seed.DeviceId,
                     Folder = a.Seed.FolderPath,
@@ -172,9 +171,7 @@ public sealed class FileAgentRuntime : IAsyncDisposable
                     Debug = a.Device.Debug,
                     ConfigVersion = a.Device.Version
                 };
-                return status;
-            }));
-            return statuses;
+            }).ToList();
         }
     }
 
