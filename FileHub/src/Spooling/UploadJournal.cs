@@ -12,9 +12,9 @@ public sealed class UploadJournal
 {
     private static readonly JsonSerializerOptions s_json = new(JsonSerializerDefaults.Web);
 
-    private string _directory;
-    private long _maxBytes;
-    private int _maxRotatedFiles;
+    private readonly string _directory;
+    private readonly long _maxBytes;
+    private readonly int _maxRotatedFiles;
     private readonly string _activePath;
 
     public UploadJournal(string directory, long maxBytes, int maxRotatedFiles)
