@@ -37,7 +37,7 @@ public sealed record FileAgentConfig
     public int PollSeconds { get; init; } = 30;
 
     /// <summary>
-    /// Written as an integer code, not the enum name.
+    /// Written as the action's lowercase name (<c>leave</c>, <c>move</c>, <c>delete</c>), not a number.
     /// </summary>
     [JsonPropertyName("afterUpload")]
     public AfterUploadAction AfterUpload { get; init; }

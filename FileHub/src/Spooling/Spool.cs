@@ -109,7 +109,7 @@ public sealed class Spool
     /// <summary>
     /// Copies the file at <paramref name="request"/>.<see cref="IngestRequest.SourcePath"/> into the spool as <c>pending</c>,
     /// or rejects it (<see cref="IngestOutcome.QuotaRejected"/>) if accepting it would exceed
-    /// <see cref="SpoolOptions.MaxSpoolBytes"/> - the caller (see <c>SpoolingCollector</c>) leaves the source file untouched
+    /// <see cref="SpoolOptions.MaxSpoolBytes"/> - the caller (see <c>FileAgentRuntime</c>) leaves the source file untouched
     /// in that case.
     /// </summary>
     public async Task<IngestResult> IngestAsync(IngestRequest request, CancellationToken cancellationToken)
