@@ -39,7 +39,7 @@ public static class ConfigurationLauncher
                     return false;
                 }
             },
-            System.Threading.Tasks.Task.Delay,
+            Task.Delay,
             ServiceReadiness.DefaultAttempts,
             ServiceReadiness.DefaultInterval,
             cancellationToken);

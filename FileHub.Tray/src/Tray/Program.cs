@@ -21,10 +21,10 @@ public static class Program
             {
                 // Another instance is already running for this login session, so just
                 // bring the page up, even while the service is itself still starting.
-                using var http = new System.Net.Http.HttpClient { Timeout = System.TimeSpan.FromSeconds(5) };
+                using var http = new System.Net.Http.HttpClient { Timeout = TimeSpan.FromSeconds(5) };
                 // Blocking here is acceptable because this instance has no UI and exits right
                 // after.
-                ConfigurationLauncher.OpenWhenReadyAsync(TrayUiUrl.Load(), http, System.Threading.CancellationToken.None).GetAwaiter().GetResult();
+                ConfigurationLauncher.OpenWhenReadyAsync(TrayUiUrl.Load(), http, CancellationToken.None).GetAwaiter().GetResult();
             }
 
             return;

@@ -71,7 +71,7 @@ public sealed class TrayApplicationContext : ApplicationContext
             using var document = JsonDocument.Parse(await _http.GetStringAsync(new Uri(_uiUrl, "api/status")));
             (health, text) = TrayStatus.Evaluate(document.RootElement);
         }
-        catch (Exception exception) when (exception is HttpRequestException or TaskCanceledException or JsonException or KeyNotFoundException or System.InvalidOperationException)
+        catch (Exception exception) when (exception is HttpRequestException or TaskCanceledException or JsonException or KeyNotFoundException or InvalidOperationException)
         {
             health = TrayHealth.Unreachable;
             text = TrayStatus.UnreachableText;
